@@ -211,7 +211,7 @@ namespace SolutionFinder
             bool isRegistryDeviceNotEmpty = false;
             if (CurrentUserRegistryDevicesKey != null)
             {
-                string[] subKeys1 = Key_HPAS.GetSubKeyNames();
+                string[] subKeys1 = CurrentUserRegistryDevicesKey.GetSubKeyNames();
                 if (subKeys1 != null && subKeys1.Length != 0)
                 {
                     isRegistryDeviceNotEmpty = true;
@@ -229,7 +229,7 @@ namespace SolutionFinder
                 string ProductNumber = (string)Key_SSN.GetValue("ProductNumber", "");
                 string deviceType = (string)Key_SSN.GetValue("DeviceType", "");
                 string NickName = (string)Key_SSN.GetValue("NickName", "");
-                string IsRemoved = (string)Key_SSN.GetValue("IsRemoved ", "false");
+                string IsRemoved = (string)Key_SSN.GetValue("IsRemoved", "false");
                 string NickNameProfile = (string)Key_SSN.GetValue("NickProfile", "");
                 string IsRemovedProfile = (string)Key_SSN.GetValue("IsRemovedProfile", "false");
 
@@ -310,7 +310,7 @@ namespace SolutionFinder
         {
             get
             {
-                return (File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Windows\syswow64\notepad.exe"));
+                return (!string.IsNullOrEmpty(Environment.SystemDirectory) && File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Windows\syswow64\notepad.exe"));
             }
         }
 
