@@ -154,7 +154,8 @@ public class SolutionFinderTests : IDisposable
         Process service;
         string url = StartService(out service);
 
-        // No current-user devices: NickName and IsRemoved decide.
+        // An empty current-user Devices key: NickName and IsRemoved decide.
+        Directory.CreateDirectory(Path.Combine(_dir, ".mono", "registry", "CurrentUser", "software", "hp", "hpsf", "devices"));
         Assert.Equal(0, Run("", url));
         Assert.Equal(new[] { "a1" }, Saved("Status.json").Keys);
 
