@@ -224,7 +224,8 @@ public class SolutionFinderTests : IDisposable
 
         AssertCancelled(search);
         Assert.False(File.Exists(Path.Combine(Devices, "IDFResult.json")));
-        Assert.False(File.Exists(Path.Combine(_dir, search.Id.ToString())));
+        // No cancel flag is left, for the search or for any other process.
+        Assert.DoesNotContain(Directory.GetFiles(_dir), f => Path.GetFileName(f).All(char.IsDigit));
         silent.Stop();
     }
 
