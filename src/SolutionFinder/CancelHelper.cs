@@ -28,7 +28,7 @@ namespace SolutionFinder
                     var cancelFile = Path.Combine(Environment.CurrentDirectory, process.Id.ToString());
                     if (!File.Exists(cancelFile))
                     {
-                        File.Create(cancelFile);
+                        File.Create(cancelFile).Close();
                     }
                 }
             }

@@ -177,7 +177,13 @@ namespace SolutionFinder
                     string resultEncrypt = DataProtectUtil.Encrypt(jsonSaveResult);
                     File.WriteAllText(resultPath, resultEncrypt);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (DebugLog.IsDebug)
+                    {
+                        DebugLog.LogDebugMessage("[Error]Save IDF result failed: " + ex.Message);
+                    }
+                }
             }
             if (DebugLog.IsDebug)
             {
@@ -195,7 +201,13 @@ namespace SolutionFinder
                 string resultEncrypt = DataProtectUtil.Encrypt(jsonSaveResult);
                 File.WriteAllText(resultPath, resultEncrypt);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                if (DebugLog.IsDebug)
+                {
+                    DebugLog.LogDebugMessage("[Error]Save online status failed: " + ex.Message);
+                }
+            }
         }
 
         private static List<DeviceInfo> GetProductList(string lang, string cc)
@@ -256,7 +268,9 @@ namespace SolutionFinder
                 {
                     deviceInfoList.Add(new DeviceInfo() { SerialNumber = SSN, ProdInstance = productInstance });
                 }
+                Key_SSN.Close();
             }
+            Key_HPAS.Close();
             return deviceInfoList; 
         }
 
@@ -298,7 +312,9 @@ namespace SolutionFinder
                                                                         Location, ProductLineCode, ProductNumber, ProductName, lang, cc, SSN)).ToLowerInvariant());
 
                 deviceInfoList.Add(new DeviceInfo() { SerialNumber = SSN, ProdInstance = productInstance });
+                Key_SSN.Close();
             }
+            currentProfileKey.Close();
             return deviceInfoList; 
         }
         public static string Set64BitPath()

@@ -248,6 +248,12 @@ public class SolutionFinderTests : IDisposable
         AssertCancelled(second);
         Assert.Single(Requests(service));
         Assert.True(Saved("IDFResult.json")["cn1a2b3c4d"].IsOnline);
+
+        // While it searches, the new one keeps no handle on the flag that it left for the other.
+        Process third = StartWaitingSearch(silent);
+        Process fourth = StartWaitingSearch(silent);
+        AssertCancelled(third);
+        Assert.DoesNotContain(Path.Combine(_dir, third.Id.ToString()), Start("ls", "-l /proc/" + fourth.Id + "/fd").StandardOutput.ReadToEnd());
         silent.Stop();
     }
 }
