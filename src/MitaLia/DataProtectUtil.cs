@@ -9,14 +9,14 @@ namespace MitaLia
     {
         public static string Encrypt(String original)
         {
-            string encryoted = string.Empty;
+            string encrypted = string.Empty;
             try
             {
                 Byte[] keyArray = Encoding.UTF8.GetBytes("KEY_PLACEHOLDER_");
-                encryoted = Convert.ToBase64String(EncryptStringToBytes_Rc2(original, keyArray));
+                encrypted = Convert.ToBase64String(EncryptStringToBytes_Rc2(original, keyArray));
             }
             catch (Exception) { }
-            return encryoted;
+            return encrypted;
         }
 
         public static string Decrypt(string content)
