@@ -123,9 +123,9 @@ namespace SolutionFinder
                         IDFSaveResult item = new IDFSaveResult();
                         item.SerialNumber = prod.SerialNumber;
 
-                        string productInstance = Regex.Match(result.ProductInstance.ToLower(), "(^|&)isonline=(.*?)(?=$|&)").Value;
+                        string isOnlineParameter = Regex.Match(result.ProductInstance.ToLower(), "(^|&)isonline=(.*?)(?=$|&)").Value;
                         item.IsOnline = false;
-                        if (string.Compare(productInstance, "&ISONLINE=ONLINE", true) == 0)
+                        if (string.Compare(isOnlineParameter, "&ISONLINE=ONLINE", true) == 0)
                         {
                             item.IsOnline = true;
                         }
@@ -223,8 +223,8 @@ namespace SolutionFinder
             bool isRegistryDeviceNotEmpty = false;
             if (CurrentUserRegistryDevicesKey != null)
             {
-                string[] subKeys1 = CurrentUserRegistryDevicesKey.GetSubKeyNames();
-                if (subKeys1 != null && subKeys1.Length != 0)
+                string[] currentUserSubKeys = CurrentUserRegistryDevicesKey.GetSubKeyNames();
+                if (currentUserSubKeys != null && currentUserSubKeys.Length != 0)
                 {
                     isRegistryDeviceNotEmpty = true;
                 }
